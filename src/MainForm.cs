@@ -341,18 +341,17 @@ namespace BrowserEdgeServer
         }
 
         /// <summary>
-        /// Runs the callback on the dispatcher of the calling thread after the delay; a negative
-        /// delay does nothing.
+        /// Runs the callback on the form's UI thread, posted through its message loop, after the
+        /// delay; a negative delay does nothing.
         /// </summary>
         void InvokeUiLater(int delay, Action callback) {
             if (delay >= 0) {
                 System.Threading.Timer timer = null;
-                var dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
                 timer = new System.Threading.Timer((obj) => {
                     // The callback disposes its own one-shot timer; the local keeps the timer
                     // reachable until it fires.
                     timer.Dispose();
-                    dispatcher.BeginInvoke(callback);
+                    BeginInvoke(callback);
                 }, null, delay, Timeout.Infinite);
             }
         }
