@@ -4,14 +4,21 @@
  * over Xlib: a window handle is an X window id, as a Mono WinForms control's Handle is.
  */
 #include <X11/Xlib.h>
-#include <iconv.h>
 #include <pthread.h>
-#include <stdint.h>
 #include <stdio.h>
-#include <stdlib.h>
 #include <string.h>
 
+#include "../utf16.h"
+
 #define IDOK 1
+
+#define WM_COPYDATA 0x004A
+
+typedef struct {
+    uintptr_t dwData;
+    uint32_t cbData;
+    void *lpData;
+} COPYDATASTRUCT;
 
 /* One display connection for every call, guarded by the lock: callers may be on any thread. */
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
@@ -29,33 +36,50 @@ static int on_error(Display *d, XErrorEvent *error)
     return previous_handler ? previous_handler(d, error) : 0;
 }
 
-/* With the lock held: whether window is an existing X window. */
-static int window_exists(Window window)
+/* Takes the lock and catches this connection's X errors until end(); false without a display. */
+static int begin(void)
 {
-    XWindowAttributes attributes;
-    if (window == 0 || (display == NULL && (display = XOpenDisplay(NULL)) == NULL)) {
-        return 0;
+    pthread_mutex_lock(&lock);
+    if (display == NULL) {
+        display = XOpenDisplay(NULL);
     }
     request_failed = 0;
     previous_handler = XSetErrorHandler(on_error);
-    int status = XGetWindowAttributes(display, window, &attributes);
-    XSetErrorHandler(previous_handler);
-    return status != 0 && !request_failed;
+    return display != NULL;
 }
 
-/* The UTF-16 string as UTF-8, to be freed by the caller. */
-static char *utf8(const uint16_t *text)
+/* Waits until the X server has handled every request, then drops the lock; false on an X error. */
+static int end(void)
 {
-    size_t units = 0;
-    while (text != NULL && text[units] != 0) {
-        units++;
+    if (display != NULL) {
+        XSync(display, False);
     }
-    size_t in_left = units * 2, out_left = units * 3 + 1;
-    char *result = calloc(out_left, 1), *in = (char *)text, *out = result;
-    iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
-    iconv(cd, &in, &in_left, &out, &out_left);
-    iconv_close(cd);
-    return result;
+    XSetErrorHandler(previous_handler);
+    int succeeded = display != NULL && !request_failed;
+    pthread_mutex_unlock(&lock);
+    return succeeded;
+}
+
+static int window_exists(Window window)
+{
+    XWindowAttributes attributes;
+    return window != 0 && XGetWindowAttributes(display, window, &attributes) != 0;
+}
+
+/* The message as Mono's WinForms takes a posted one: data.l holds hwnd, message, wParam, lParam. */
+static void send_message_event(Window window, unsigned msg, uintptr_t wParam, intptr_t lParam)
+{
+    XEvent event;
+    memset(&event, 0, sizeof event);
+    event.xclient.type = ClientMessage;
+    event.xclient.window = window;
+    event.xclient.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
+    event.xclient.format = 32;
+    event.xclient.data.l[0] = (long)window;
+    event.xclient.data.l[1] = (long)msg;
+    event.xclient.data.l[2] = (long)wParam;
+    event.xclient.data.l[3] = (long)lParam;
+    XSendEvent(display, window, False, NoEventMask, &event);
 }
 
 int SetProcessDPIAware(void)
@@ -65,10 +89,37 @@ int SetProcessDPIAware(void)
 
 int IsWindow(Window window)
 {
-    pthread_mutex_lock(&lock);
-    int exists = window_exists(window);
-    pthread_mutex_unlock(&lock);
-    return exists;
+    int exists = begin() && window_exists(window);
+    return end() && exists;
+}
+
+int PostMessageW(Window window, unsigned msg, uintptr_t wParam, intptr_t lParam)
+{
+    int exists = begin() && window_exists(window);
+    if (exists) {
+        send_message_event(window, msg, wParam, lParam);
+    }
+    return end() && exists;
+}
+
+/*
+ * Sent as posted, but returns only once the X server has it. WM_COPYDATA's bytes go first on the
+ * target window as its WM_COPYDATA property, and the message's lParam is then dwData.
+ */
+intptr_t SendMessageW(Window window, unsigned msg, uintptr_t wParam, intptr_t lParam)
+{
+    if (begin() && window_exists(window)) {
+        if (msg == WM_COPYDATA) {
+            const COPYDATASTRUCT *data = (const COPYDATASTRUCT *)lParam;
+            Atom property = XInternAtom(display, "WM_COPYDATA", False);
+            XChangeProperty(display, window, property, property, 8, PropModeReplace,
+                            data->lpData, (int)data->cbData);
+            lParam = (intptr_t)data->dwData;
+        }
+        send_message_event(window, msg, wParam, lParam);
+    }
+    end();
+    return 0;
 }
 
 /* No dialog: the caption and text go to stderr, and the answer is always OK. */
