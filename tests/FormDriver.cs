@@ -78,6 +78,18 @@ namespace BrowserEdgeServer.Tests
             return true;
         }
 
+        public static bool IsGone(int processId)
+        {
+            try
+            {
+                return Process.GetProcessById(processId).HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return true;
+            }
+        }
+
         public void Dispose()
         {
             foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())

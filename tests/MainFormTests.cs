@@ -114,19 +114,7 @@ namespace BrowserEdgeServer.Tests
                 Assert.False(Process.GetProcessById(pageProcessId).HasExited);
 
                 driver.Form.Close();
-                Assert.True(FormDriver.PumpUntil(() => IsGone(pageProcessId)));
-            }
-        }
-
-        static bool IsGone(int processId)
-        {
-            try
-            {
-                return Process.GetProcessById(processId).HasExited;
-            }
-            catch (ArgumentException)
-            {
-                return true;
+                Assert.True(FormDriver.PumpUntil(() => FormDriver.IsGone(pageProcessId)));
             }
         }
     }
