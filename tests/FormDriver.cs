@@ -41,6 +41,12 @@ namespace BrowserEdgeServer.Tests
         /// <summary>The legacy engine's control: its Text is what it was given.</summary>
         public Microsoft.Toolkit.Forms.UI.Controls.WebView Browser => Find<Microsoft.Toolkit.Forms.UI.Controls.WebView>(Form).Single();
 
+        /// <summary>The debug console's controls: the URL box, the read-only log, a button by its text.</summary>
+        Form DebugConsole => Application.OpenForms.Cast<Form>().Single(f => f != Form);
+        public TextBox DebugUrlBox => Find<TextBox>(DebugConsole).First(box => !box.ReadOnly);
+        public TextBox DebugLog => Find<TextBox>(DebugConsole).Single(box => box.ReadOnly);
+        public Button DebugButton(string text) => Find<Button>(DebugConsole).Single(b => b.Text == text);
+
         public static IEnumerable<T> Find<T>(Control parent) where T : Control
         {
             foreach (Control child in parent.Controls)
@@ -78,6 +84,7 @@ namespace BrowserEdgeServer.Tests
             return true;
         }
 
+        /// <summary>Whether the process has ended, or no longer exists.</summary>
         public static bool IsGone(int processId)
         {
             try

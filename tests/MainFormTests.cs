@@ -66,20 +66,17 @@ namespace BrowserEdgeServer.Tests
         {
             using (var driver = new FormDriver("--debug"))
             {
-                Form console = Application.OpenForms.Cast<Form>().Single(f => f != driver.Form);
-                TextBox urlBox = FormDriver.Find<TextBox>(console).First(box => !box.ReadOnly);
-                TextBox log = FormDriver.Find<TextBox>(console).Single(box => box.ReadOnly);
-                Button Button(string text) => FormDriver.Find<Button>(console).Single(b => b.Text == text);
+                TextBox urlBox = driver.DebugUrlBox, log = driver.DebugLog;
                 Assert.Contains("browser created: Edge HTML", log.Text);
-                Assert.False(Button("Inspect").Enabled);
+                Assert.False(driver.DebugButton("Inspect").Enabled);
 
                 urlBox.Text = "https://example.org/";
-                Button("Load").PerformClick();
+                driver.DebugButton("Load").PerformClick();
                 Assert.Equal("https://example.org/", driver.Browser.Text);
                 Assert.True(FormDriver.PumpUntil(() => log.Text.Contains("webView_NavigationCompleted https://example.org/")));
 
                 bool shown = driver.Browser.Visible;
-                Button("Toggle visible").PerformClick();
+                driver.DebugButton("Toggle visible").PerformClick();
                 Assert.Equal(!shown, driver.Browser.Visible);
             }
         }
@@ -89,10 +86,8 @@ namespace BrowserEdgeServer.Tests
         {
             using (var driver = new FormDriver("--debug"))
             {
-                Form console = Application.OpenForms.Cast<Form>().Single(f => f != driver.Form);
-                TextBox urlBox = FormDriver.Find<TextBox>(console).First(box => !box.ReadOnly);
-                TextBox log = FormDriver.Find<TextBox>(console).Single(box => box.ReadOnly);
-                Button load = FormDriver.Find<Button>(console).Single(b => b.Text == "Load");
+                TextBox urlBox = driver.DebugUrlBox, log = driver.DebugLog;
+                Button load = driver.DebugButton("Load");
 
                 urlBox.Text = "file://" + driver.PageDirectory + "/missing.html";
                 load.PerformClick();
