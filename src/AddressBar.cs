@@ -42,7 +42,7 @@ namespace BrowserEdgeServer
             AddressText = new TextBox()
             {
                 Dock = DockStyle.Fill,
-                CharacterCasing = System.Windows.Forms.CharacterCasing.Lower,
+                CharacterCasing = System.Windows.Forms.CharacterCasing.Normal,
                 Text = ""
             };
             ReloadButton = new Button()

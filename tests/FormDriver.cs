@@ -68,6 +68,16 @@ namespace BrowserEdgeServer.Tests
                 .Invoke(box, new object[] { new KeyEventArgs(Keys.Enter) });
         }
 
+        /// <summary>Types the text into the box key by key, as WM_CHAR messages.</summary>
+        public static void Type(TextBox box, string text)
+        {
+            MethodInfo wndProc = typeof(TextBox).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (char key in text)
+            {
+                wndProc.Invoke(box, new object[] { Message.Create(box.Handle, 0x0102, (IntPtr)key, IntPtr.Zero) });
+            }
+        }
+
         /// <summary>Runs the message loop until the condition holds; false after five seconds.</summary>
         public static bool PumpUntil(Func<bool> condition)
         {

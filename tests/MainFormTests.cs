@@ -53,9 +53,11 @@ namespace BrowserEdgeServer.Tests
         {
             using (var driver = new FormDriver("--standalone"))
             {
-                string page = driver.WritePage("two.html", "<html><body>page two</body></html>");
+                // Typed as it is: a path's case is kept.
+                string page = driver.WritePage("Two.html", "<html><body>page two</body></html>");
                 TextBox addressText = FormDriver.Find<TextBox>(driver.Form).Single();
-                addressText.Text = page;
+                FormDriver.Type(addressText, page);
+                Assert.Equal(page, addressText.Text);
                 FormDriver.PressEnter(addressText);
                 Assert.Equal("<html><body>page two</body></html>", driver.Browser.Text);
             }
