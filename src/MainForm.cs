@@ -148,7 +148,6 @@ namespace BrowserEdgeServer
                     // WS_EX_NOACTIVATE = 0x08000000
                     // WS_EX_LAYERED = 0x00080000
                     // WS_EX_NOPARENTNOTIFY = 0x00000004
-                    createParams.Style |= unchecked((int)0x08000000);
                     createParams.ExStyle |= unchecked((int)0x08000000 | 0x00080000 | 0x00000004);
                 }
                 return createParams;
