@@ -351,7 +351,9 @@ namespace BrowserEdgeServer
                     // reachable until it fires.
                     timer.Dispose();
                     BeginInvoke(callback);
-                }, null, delay, Timeout.Infinite);
+                }, null, Timeout.Infinite, Timeout.Infinite);
+                // Started only once assigned, so the callback never sees the local still null.
+                timer.Change(delay, Timeout.Infinite);
             }
         }
         
