@@ -186,11 +186,11 @@ namespace BrowserEdgeServer
                         {
                             // Inserts a script right after the head tag that sets
                             // window.location.embedSearch, e.g. "?id=3" becomes embedSearch
-                            // ='?id=3'. The query is inserted as-is, so a quote in it ends the
-                            // script string.
+                            // ='?id=3'. The query is escaped as a script string, and its '$' kept
+                            // from the replacement's substitutions.
                             content = Regex.Replace(content,
                                 "<\\s*head[^>]*>",
-                                "<head><script>window.location.embedSearch ='" + query + "';</script>");
+                                "<head><script>window.location.embedSearch ='" + System.Web.HttpUtility.JavaScriptStringEncode(query).Replace("$", "$$") + "';</script>");
                         }
                     }
                     else
