@@ -148,7 +148,7 @@ namespace BrowserEdgeServer
                     // WS_EX_NOACTIVATE = 0x08000000
                     // WS_EX_LAYERED = 0x00080000
                     // WS_EX_NOPARENTNOTIFY = 0x00000004
-                    createParams.ExStyle |= unchecked((int)0x08000000 | 0x00080000 | 0x00000004);
+                    createParams.ExStyle |= 0x08000000 | 0x00080000 | 0x00000004;
                 }
                 return createParams;
             }
