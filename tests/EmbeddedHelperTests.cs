@@ -43,6 +43,8 @@ namespace BrowserEdgeServer.Tests
                     ownerProcess.StandardInput.WriteLine("quit");
                     ownerProcess.StandardInput.Flush();
                     Assert.Equal("exit 255", ReadLineStartingWith(ownerProcess, "exit"));
+                    // The owner ends right after that line; killing it then would fail.
+                    Assert.True(ownerProcess.WaitForExit(5000));
                     Assert.True(FormDriver.IsGone(pageProcessId));
                 }
                 finally
